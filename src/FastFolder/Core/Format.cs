@@ -23,13 +23,14 @@ public static class Format
             return bytes.ToString(Culture) + " B";
         }
 
+        // From 1023.5 a value would print as "1024" of its unit, so it moves to the next one.
         double value = bytes;
         int unit = -1;
         do
         {
             value /= 1024;
             unit++;
-        } while (value >= 1024 && unit < Units.Length - 1);
+        } while (value >= 1023.5 && unit < Units.Length - 1);
 
         string digits = value >= 100 ? "0" : value >= 10 ? "0.0" : "0.00";
         return value.ToString(digits, Culture) + " " + Units[unit];
