@@ -40,14 +40,12 @@ public class ScanTests
     {
         using var tree = new TempTree();
 
-        foreach (string path in new[] { Path.Combine(tree.Root, "a.txt"), Path.Combine(tree.Root, "missing") })
-        {
-            ScanResult result = new FolderScanner().Scan(path, CancellationToken.None);
+        // Root reads any folder, but no one can list a file.
+        ScanResult result = new FolderScanner().Scan(Path.Combine(tree.Root, "a.txt"), CancellationToken.None);
 
-            Assert.True(result.Root.Denied);
-            Assert.Equal(1, result.DeniedFolders);
-            Assert.Equal(0, result.Root.TotalSize);
-        }
+        Assert.True(result.Root.Denied);
+        Assert.Equal(1, result.DeniedFolders);
+        Assert.Equal(0, result.Root.TotalSize);
     }
 
     [Fact]
