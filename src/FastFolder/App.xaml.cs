@@ -34,7 +34,7 @@ public partial class App : Application
         StartPath = ReadPathSwitch(e.Args);
         Settings = Settings.Load();
         ThemeManager.Apply(Settings.Theme);
-        FastFolder.Core.Updater.CleanUpLeftovers();
+        Updater.CleanUpLeftovers();
 
         ShowSplash();
 

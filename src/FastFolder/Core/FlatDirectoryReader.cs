@@ -16,8 +16,8 @@ internal sealed class FlatEnumerator : FileSystemEnumerator<RawEntry>
     {
     }
 
-    protected override RawEntry TransformEntry(ref System.IO.Enumeration.FileSystemEntry entry)
-=> new(
+    protected override RawEntry TransformEntry(ref FileSystemEntry entry)
+        => new(
             entry.FileName.ToString(),
             entry.IsDirectory ? 0 : entry.Length,
             entry.Attributes,

@@ -209,12 +209,12 @@ public static class ThemeManager
 
     public static void Apply(AppTheme theme)
     {
-        var dictionary = new System.Windows.ResourceDictionary
+        var dictionary = new ResourceDictionary
         {
             Source = new Uri($"pack://application:,,,/FastFolder;component/UI/Palette.{theme}.xaml", UriKind.Absolute),
         };
 
-        var merged = System.Windows.Application.Current.Resources.MergedDictionaries;
+        var merged = Application.Current.Resources.MergedDictionaries;
         int index = IndexOfPalette(merged);
         if (index >= 0)
         {
@@ -228,7 +228,7 @@ public static class ThemeManager
         Current = theme;
     }
 
-    private static int IndexOfPalette(System.Collections.ObjectModel.Collection<System.Windows.ResourceDictionary> merged)
+    private static int IndexOfPalette(System.Collections.ObjectModel.Collection<ResourceDictionary> merged)
     {
         for (int i = 0; i < merged.Count; i++)
         {
